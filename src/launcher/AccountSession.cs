@@ -129,7 +129,7 @@ internal static class AccountSession
         if (credential is not null)
         {
             using var response = await Post("revoke", credential, CancellationToken.None);
-            response.EnsureSuccessStatusCode();
+            if (response.StatusCode != HttpStatusCode.Unauthorized) response.EnsureSuccessStatusCode();
         }
         File.Delete(FilePath);
     }
