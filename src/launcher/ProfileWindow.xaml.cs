@@ -12,7 +12,7 @@ public partial class ProfileWindow : Window
         UsernameTextBox.Text = LauncherPreferences.Load().Username;
     }
 
-    private async void SaveButton_Click(object sender, RoutedEventArgs e)
+    private async void SignOutButton_Click(object sender, RoutedEventArgs e)
     {
         try
         {
