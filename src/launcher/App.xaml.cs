@@ -19,11 +19,11 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        if (e.Args is ["--switch-update", var source, var pidText, var version, ..] && int.TryParse(pidText, out var pid))
+        if (e.Args is ["--switch-update", var source, var pidText, var hash, ..] && int.TryParse(pidText, out var pid))
         {
             try
             {
-                Shutdown(WpfLauncherUpdateInstaller.Switch(source, pid, version,
+                Shutdown(WpfLauncherUpdateInstaller.Switch(source, pid, hash,
                     e.Args.Length == 5 ? e.Args[4] : null));
             }
             catch (Exception exception)
