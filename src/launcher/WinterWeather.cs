@@ -8,7 +8,7 @@ using System.Windows.Threading;
 
 namespace DallaVio.Launcher;
 
-public sealed class WinterWeather : System.Windows.FrameworkElement
+public sealed class WinterWeather : FrameworkElement
 {
     private readonly (double X, double Y, double Depth, double Phase)[] snow;
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(40) };
